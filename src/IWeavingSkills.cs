@@ -4,7 +4,13 @@ using Vintagestory.API.Datastructures;
 
 namespace WeaversCraft;
 
+// Compétences du tisserand, branchables de l'extérieur : elles décident de la
+// maladresse ou de la chance du tisserand ; sans elles, tout est neutre.
 /// <summary>Seam between weaving mechanics and the optional xSkills bridge.</summary>
+/// <remarks>
+/// All members are called by the loom and spindle on both sides; a neutral implementation
+/// keeps base behaviour.
+/// </remarks>
 public interface IWeavingSkills
 {
     /// <summary>

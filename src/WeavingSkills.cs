@@ -3,23 +3,6 @@ using Vintagestory.API.Common.Entities;
 
 namespace WeaversCraft
 {
-    // Compétences du tisserand, branchables de l'extérieur : elles décident de la
-    // maladresse ou de la chance du tisserand ; sans elles, tout est neutre.
-    public interface IWeavingSkills
-    {
-        /// <summary>
-        /// All members are called by the loom and spindle on both sides; a neutral implementation
-        /// keeps base behaviour.
-        /// </summary>
-        float SpinTimeMultiplier(IPlayer player);
-        bool RollExtraTwine(IPlayer player);
-        bool RollWarpSaver(IPlayer player);
-        bool RollSteadyHands(IPlayer player);
-        bool RollDoubleRow(IPlayer player);
-        bool RollExtraBolt(IPlayer player);
-        void AddExperience(IPlayer player, float exp);
-    }
-
     public class NoWeavingSkills : IWeavingSkills
     {
         public float SpinTimeMultiplier(IPlayer player) { return 1f; }

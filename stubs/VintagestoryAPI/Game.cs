@@ -54,7 +54,7 @@ public class Game : IDisposable
     public ItemStack Stack(string code, int size) => new(Server.World.Collectibles[new AssetLocation(code)], size);
 
     /// <summary>The player stands two blocks to that side of the target and places the block there.</summary>
-    public bool Place(string blockCode, string side)
+    public void Place(string blockCode, string side)
     {
         (PlayerPos.X, PlayerPos.Z) = side switch
         {
@@ -63,9 +63,8 @@ public class Game : IDisposable
         };
         Block block = Server.World.GetBlock(new AssetLocation(blockCode));
         string failure = null;
-        bool placed = block.TryPlaceBlock(Server.World, Server.Player, new ItemStack(block), Selection(0), ref failure);
-        if (!placed) Show("cannot place: " + failure);
-        return placed;
+        if (!block.TryPlaceBlock(Server.World, Server.Player, new ItemStack(block), Selection(0), ref failure))
+            Show("cannot place: " + failure);
     }
 
     /// <summary>A right click on the target's selection box of that index, on the client, then on the server.</summary>

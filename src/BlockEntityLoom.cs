@@ -310,7 +310,7 @@ namespace WeaversCraft
             // Box positions follow the persisted state so clicks land on the visible parts; the
             // beater box follows the cloth fell once beaten.
             float shuttleX = ShuttleRight ? 12f : 0f;
-            float beaterZ = Beaten ? FellZ : 7.5f;
+            float beaterZ = Beaten ? FellZ : BeaterRestZ;
             Cuboidf[] boxes = new[]
             {
                 Vox(0, 0, 10.5f, 16, 16, 16),        // cadre (monture + premier croisillon)
@@ -357,14 +357,14 @@ namespace WeaversCraft
             // one rises.
             float heddleShift = Step >= 1 ? (ShedB ? -HeddleShift : HeddleShift) : 0f;
             Add(mesher, parts, "heddle", 0, heddleShift, 0);
-            Add(mesher, parts, "heddle", 0, -heddleShift, 1.2f);
+            Add(mesher, parts, "heddle", 0, -heddleShift, HeddleBOffsetZ);
 
             bool pressed = Step >= 1;
-            Add(mesher, parts, "treadle", 0, pressed && !ShedB ? -0.6f : 0f, 0);
-            Add(mesher, parts, "treadle", 5.5f, pressed && ShedB ? -0.6f : 0f, 0);
+            Add(mesher, parts, "treadle", 0, pressed && !ShedB ? -TreadleDrop : 0f, 0);
+            Add(mesher, parts, "treadle", TreadleROffsetX, pressed && ShedB ? -TreadleDrop : 0f, 0);
 
-            Add(mesher, parts, "shuttle", ShuttleRight ? 13.25f : 0f, 0, 0);
-            Add(mesher, parts, "beater", 0, 0, Beaten ? FellZ - 7.5f : 0);
+            Add(mesher, parts, "shuttle", ShuttleRight ? ShuttleROffsetX : 0f, 0, 0);
+            Add(mesher, parts, "beater", 0, 0, Beaten ? FellZ - BeaterRestZ : 0);
 
             if (Rows > 0)
                 Add(mesher, parts, "cloth", 0, 0, 0, Rows / (float)RowsNeeded);
@@ -383,7 +383,7 @@ namespace WeaversCraft
             MeshData m = mesh.Clone();
             // Scaling runs before translation and rotation, so it works on the unrotated shape
             // around its fixed start edge.
-            if (scaleZ != 1f) m.Scale(new Vec3f(0.5f, 0.5f, 3f / 16f), 1f, 1f, scaleZ);
+            if (scaleZ != 1f) m.Scale(new Vec3f(0.5f, 0.5f, ClothStartZ / 16f), 1f, 1f, scaleZ);
             if (dx != 0 || dy != 0 || dz != 0) m.Translate(dx / 16f, dy / 16f, dz / 16f);
             // Autour du centre du bloc.
             if (Facing != 0) m.Rotate(new Vec3f(0.5f, 0.5f, 0.5f), 0, AngleRad, 0);

@@ -171,19 +171,19 @@ namespace WeaversCraft
                     {
                         // Level before this beat, kept to detect a level-up once Streak is
                         // incremented.
-                        int used = RhythmLevel;
-                        int fell = RhythmLevel;
-                        if (WeavingSkills.For(Api).RollDoubleRow(byPlayer)) fell++;
+                        int levelBefore = RhythmLevel;
+                        int woven = RhythmLevel;
+                        if (WeavingSkills.For(Api).RollDoubleRow(byPlayer)) woven++;
                         // Clamped so a rhythm bonus never pushes Rows past RowsNeeded; e.g. level
                         // 3 with 5 rows done adds only 1.
-                        fell = System.Math.Min(fell, RowsNeeded - Rows);
-                        Rows += fell;
+                        woven = System.Math.Min(woven, RowsNeeded - Rows);
+                        Rows += woven;
                         Streak++;
 
                         Beaten = true;
                         // Experience is paid per row actually woven, after clamping.
-                        WeavingSkills.For(Api).AddExperience(byPlayer, WeavingSkills.ExpWeaveRow * fell);
-                        if (RhythmLevel > used) Notify(byPlayer, "loom-rhythm" + RhythmLevel);
+                        WeavingSkills.For(Api).AddExperience(byPlayer, WeavingSkills.ExpWeaveRow * woven);
+                        if (RhythmLevel > levelBefore) Notify(byPlayer, "loom-rhythm" + RhythmLevel);
 
                         Step = 0;
                         Sound("game:sounds/block/planks", byPlayer, 0.9f);

@@ -41,8 +41,7 @@ public class XLibWeavingSkills : IWeavingSkills
         skill.ExpEquationValue = 0.8f;
         skill.ExperienceEquation = skill.QuadraticEquation;
 
-        var weaver = new Ability("weaver", "weaverscraft:ability-weaver", "weaverscraft:abilitydesc-weaver", 5, 1, new[] { 40 });
-        impl.weaverId = skill.AddAbility(weaver);
+        impl.weaverId = skill.AddAbility(new Ability("weaver", "weaverscraft:ability-weaver", "weaverscraft:abilitydesc-weaver", 5, 1, new[] { 40 }));
         impl.nimbleId = skill.AddAbility(new Ability("nimblefingers", "weaverscraft:ability-nimblefingers", "weaverscraft:abilitydesc-nimblefingers", 1, 3, new[] { 15, 30, 45 }));
         impl.warpSaverId = skill.AddAbility(new Ability("warpsaver", "weaverscraft:ability-warpsaver", "weaverscraft:abilitydesc-warpsaver", 2, 2, new[] { 20, 40 }));
         impl.steadyId = skill.AddAbility(new Ability("steadyhands", "weaverscraft:ability-steadyhands", "weaverscraft:abilitydesc-steadyhands", 3, 3, new[] { 25, 50, 75 }));
